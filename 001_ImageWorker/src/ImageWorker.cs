@@ -37,7 +37,7 @@ namespace ImageWorker
         /// <param name="maxsize">Maximal size for both sides</param>
         /// <param name="cancellationToken">Token to cancel a download</param>
         /// <returns>byte[] (null on error)</returns>
-        public static byte[] Resize(object picData, int maxsize,
+        public static byte[] Resize(this object picData, int maxsize,
             CancellationToken cancellationToken = new CancellationToken())
         {
             // Count is shared by all callers, so it is changed under a lock. Every 100th call

@@ -95,6 +95,7 @@ namespace ALDATO.EcoSystem
       if(originalTag == null)
       {
         originalTag = new TagProposal();
+        _TagOriginal = originalTag;
         AddDataIntf(originalTag);
         originalTag.AddDataIntf(new ScoreRelease() { IsOriginal = true });
       }
@@ -108,6 +109,7 @@ namespace ALDATO.EcoSystem
         if (PictCurr == null)
         {
           PictCurr = new PictureWriteable() { Source = InfoSource.FromSource };
+          _PictureOriginal = PictCurr;
           PictCurr.AddDataIntf(originalTag);
           PictCurr.AddDataIntf(new WebLink(InfoSource.FromSource, FilePath, true, true));
           AddDataIntf(PictCurr);

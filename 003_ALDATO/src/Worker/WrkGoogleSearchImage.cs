@@ -6,7 +6,7 @@ using ALDATO.EcoSystem;
 using ALDATO.Worker.ModelProvider.Base;
 using Symtevia.REST.Http;
 using ToolBox;
-using ToolBox.Logging;
+using Logging;
 
 namespace ALDATO.Worker
 {
@@ -105,18 +105,18 @@ namespace ALDATO.Worker
             images?.ForEach((p, i) =>
             {
 
-                var url = p.SelectSingleNode("//td/img")?.Attributes["src"].Value;
-                var res = p.SelectSingleNode("//div[@class='rg_ilmn']")?.InnerText;
+                var url = p.SelectSingleNode(".//td/img")?.Attributes["src"].Value;
+                var res = p.SelectSingleNode(".//div[@class='rg_ilmn']")?.InnerText;
                 if (url != null && res != null)
                 {
                     // A label without '-' is skipped. Width is the text before '×' in the first
-                    // segment. Height is the first word after '×' in the second segment. A
+                    // segment. Height is the first word after '×' in the same segment. A
                     // non-numeric value makes int.Parse throw and ends the lookup.
                     var resS = res.Split('-');
                     if (resS.Length > 1)
                     {
                         var width = resS[0].Split('×')[0].Trim();
-                        var height = resS[1].Split('×')[1].Trim().Split(' ')[0];
+                        var height = resS[0].Split('×')[1].Trim().Split(' ')[0];
                         r.Add(new WebImageInfo(url, int.Parse(width), int.Parse(height)));
                     }
                 }

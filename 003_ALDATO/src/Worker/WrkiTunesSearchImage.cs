@@ -7,7 +7,7 @@ using ALDATO.Worker.iTunes;
 using ALDATO.Worker.ModelProvider.Base;
 using Symtevia.REST.Http;
 using ToolBox;
-using ToolBox.Logging;
+using Logging;
 
 namespace ALDATO.Worker
 {
@@ -73,12 +73,12 @@ namespace ALDATO.Worker
             try
             {
                 var r = GetSearchResult(query, job);
-                Logging.Log<WrkDiscogsImageFromWebApi>.DataVerbose("Content: {data}", r.Content);
+                Logging.Log<WrkiTunesSearchImage>.DataVerbose("Content: {data}", r.Content);
                 sr = r.Data;
             }
             catch (Exception ex)
             {
-                Logging.Log<WrkDiscogsImageFromWebApi>.LogError("Content: {ex}", ex);
+                Logging.Log<WrkiTunesSearchImage>.LogError("Content: {ex}", ex);
             }
 
             var result = new List<WebImageInfo>();
@@ -111,12 +111,12 @@ namespace ALDATO.Worker
             try
             {
                 var res = GetSearchResult(query, job);
-                Logging.Log<WrkDiscogsImageFromWebApi>.DataVerbose("Content: {data}", res.Content);
+                Logging.Log<WrkiTunesSearchImage>.DataVerbose("Content: {data}", res.Content);
                 return res.Data;
             }
             catch (Exception ex)
             {
-                Logging.Log<WrkDiscogsImageFromWebApi>.LogError("Content: {ex}", ex);
+                Logging.Log<WrkiTunesSearchImage>.LogError("Content: {ex}", ex);
 
                 return null;
             }
@@ -129,7 +129,7 @@ namespace ALDATO.Worker
             qs.WaitOne();
             try
             {
-                using (var restClient = new RestClient(new Uri("http://itunes.apple.com"), "Google.com"))
+                using (var restClient = new RestClient(new Uri("http://itunes.apple.com/search"), "Google.com"))
                 {
                     restClient.HeaderAcceptJson = true;
                     // Forces the JSON deserializer regardless of the response content type.
