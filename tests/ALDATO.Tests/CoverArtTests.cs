@@ -127,7 +127,7 @@ namespace ALDATO.Tests
             {
                 AlbumItem album;
                 MediaItemFile item = RunWorkersOnItemAndAlbum(out album);
-                Assert.Empty(item.DataIntfs.OfType<PictureProposal>().Where(p => p.Source != InfoSource.FromSource));
+                Assert.DoesNotContain(item.DataIntfs.OfType<PictureProposal>(), p => p.Source != InfoSource.FromSource);
             }
             finally
             {
@@ -145,6 +145,8 @@ namespace ALDATO.Tests
             TextWriter console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
+            // The program's cache goes to a new application data folder, so no earlier answer is found.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", LoggingTests.NewDir());
             int exitCode;
             try
             {
@@ -153,6 +155,7 @@ namespace ALDATO.Tests
             finally
             {
                 Console.SetOut(console);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             }
             Assert.Equal(0, exitCode);
             string printed = output.ToString();

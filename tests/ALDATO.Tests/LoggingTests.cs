@@ -145,49 +145,36 @@ namespace ALDATO.Tests
 
             using (var listener = NewListener(dir, fileSize: 1000, fileCount: 2))
             {
-                int before = ReadPackets(files[1]).Count;
                 listener.TraceEvent(null, "Src", TraceEventType.Information, 0, "resumed");
                 listener.Flush();
                 Assert.Equal(files, listener.GetLogFiles());
-                Assert.Equal(before + 1, ReadPackets(files[1]).Count);
-
-                Trace.Listeners.Add(listener);
-                try
-                {
-                    Assert.Equal(files, TraceListenerSIFile.GetLogFilesFromTraceInstance());
-                }
-                finally
-                {
-                    Trace.Listeners.Remove(listener);
-                }
+                Assert.Equal(3, ReadPackets(files[1]).Count);
             }
         }
 
-        [Fact]
-        public void LogFacadeReachesTheRegisteredListenersUnderTheTypeName()
+        /// <summary>
+        /// The packets of the newest file of the listener that the test config registers.
+        /// </summary>
+        public static List<Packet> ConfiguredLogPackets()
         {
-            string dir = NewDir();
-            using (var listener = NewListener(dir))
-            {
-                Trace.Listeners.Add(listener);
-                try
-                {
-                    Log<LoggingTests>.LogInfo("info {0}", 1);
-                    Log<LoggingTests>.LogError("error {0}", 2);
-                    Log<LoggingTests>.LogException(new InvalidOperationException("boom"), "while testing", TraceEventType.Warning);
-                }
-                finally
-                {
-                    Trace.Listeners.Remove(listener);
-                }
-                listener.Flush();
-                List<Packet> packets = ReadPackets(listener.GetLogFiles().Single());
+            Trace.Flush();
+            return ReadPackets(TraceListenerSIFile.GetLogFilesFromTraceInstance().Last());
+        }
 
-                Assert.All(packets, p => Assert.Equal("LoggingTests", p.Source));
-                Assert.Equal("Message Error Warning", string.Join(" ", packets.Select(p => (SiLogEntryType)p.Entry)));
-                Assert.Equal("info 1", packets[0].Title);
-                Assert.StartsWith("while testing: System.InvalidOperationException: boom", packets[2].Title);
-            }
+        [Fact]
+        public void LogFacadeReachesTheConfiguredListenerUnderTheTypeName()
+        {
+            string marker = Guid.NewGuid().ToString();
+            Log<LoggingTests>.LogInfo("info {0}", marker);
+            Log<LoggingTests>.LogError("error {0}", marker);
+            Log<LoggingTests>.LogException(new InvalidOperationException("boom"), marker, TraceEventType.Warning);
+            Log<LoggingTests>.DataVerbose(marker, 1);
+
+            List<Packet> packets = ConfiguredLogPackets().Where(p => p.Title.Contains(marker)).ToList();
+            Assert.All(packets, p => Assert.Equal("LoggingTests", p.Source));
+            Assert.Equal("Message Error Warning", string.Join(" ", packets.Select(p => (SiLogEntryType)p.Entry)));
+            Assert.Equal("info " + marker, packets[0].Title);
+            Assert.StartsWith(marker + ": System.InvalidOperationException: boom", packets[2].Title);
         }
     }
 }

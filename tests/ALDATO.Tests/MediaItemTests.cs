@@ -114,18 +114,11 @@ namespace ALDATO.Tests
         {
             string path = Path.Combine(LoggingTests.NewDir(), "noaudio.mp3");
             File.WriteAllText(path, "no audio in here");
-            string logDir = LoggingTests.NewDir();
             var item = new MediaItemFile(path);
-            using (var listener = LoggingTests.NewListener(logDir))
-            {
-                Trace.Listeners.Add(listener);
-                try { item.ReadMediaInfos(); }
-                finally { Trace.Listeners.Remove(listener); }
-                listener.Flush();
-                LoggingTests.Packet logged = LoggingTests.ReadPackets(listener.GetLogFiles().Single()).Single();
-                Assert.Equal("MediaItemFile", logged.Source);
-                Assert.StartsWith("Error while reading the tags of " + path, logged.Title);
-            }
+            item.ReadMediaInfos();
+            LoggingTests.Packet logged = LoggingTests.ConfiguredLogPackets().Single(p => p.Title.Contains(path));
+            Assert.Equal("MediaItemFile", logged.Source);
+            Assert.StartsWith("Error while reading the tags of " + path, logged.Title);
             Assert.False(item.TagExists);
         }
 
