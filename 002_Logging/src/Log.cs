@@ -34,19 +34,21 @@ namespace Logging
         /// </summary>
         public static void DataVerbose(string title, object data)
         {
-            var cache = new TraceEventCache();
-            lock (Trace.Listeners)
-                foreach (TraceListener listener in Trace.Listeners)
-                    listener.TraceData(cache, Source, TraceEventType.Verbose, TraceListenerBase.idDataLogWithAnnotation, data, title);
+            Send((listener, cache) => listener.TraceData(cache, Source, TraceEventType.Verbose, TraceListenerBase.idDataLogWithAnnotation, data, title));
         }
 
         private static void TraceEvent(TraceEventType eventType, string format, params object[] args)
+        {
+            Send((listener, cache) => listener.TraceEvent(cache, Source, eventType, 0, format, args));
+        }
+
+        private static void Send(Action<TraceListener, TraceEventCache> trace)
         {
             var cache = new TraceEventCache();
             lock (Trace.Listeners)
                 foreach (TraceListener listener in Trace.Listeners)
                 {
-                    listener.TraceEvent(cache, Source, eventType, 0, format, args);
+                    trace(listener, cache);
                     if (Trace.AutoFlush)
                         listener.Flush();
                 }

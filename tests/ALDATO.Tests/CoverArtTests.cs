@@ -65,8 +65,9 @@ namespace ALDATO.Tests
             MediaItemFile item = MediaItemTests.ReadCopy("track.mp3");
             album = AlbumItem.FromItems(new[] { item }).Single();
             var processWorker = new ProcessWorker(new LocalBinaryCache(LoggingTests.NewDir()));
-            processWorker.Process(new Job(CancellationToken.None), item);
-            processWorker.ProcessAlbum(new Job(CancellationToken.None), album);
+            var job = new Job(CancellationToken.None);
+            processWorker.Process(job, item);
+            processWorker.ProcessAlbum(job, album);
             return item;
         }
 

@@ -54,8 +54,6 @@ namespace ALDATO.Worker
 
         public IBinaryCache Cache { get; private set; }
 
-        public IEnumerable<IWorkerCoverArt> Workers { get { return workers; } }
-
         public void Process(IJob job, IMediaItem mediaItem)
         {
             Run(worker => worker.Process(job, mediaItem), mediaItem.DebugDisplayName);
