@@ -122,6 +122,8 @@ namespace Logging
                 // packet is still appended and the file reaches 1496 bytes.
                 if (bw.BaseStream.Position > FileSize)
                 {
+                    // The current file is closed before rotation, which may delete it (FileCount 1).
+                    _CloseWriter();
                     _OpenWriter(_NextFile());
                 }
             }
