@@ -96,9 +96,9 @@ namespace ALDATO.Worker
             }
             catch (Exception) { }
 
-            // The list is cached even when empty, including after a failed request. Later calls
-            // with the same query then return the empty list without a new request.
-            if (Cache != null)
+            // The list is cached even when empty, but not after a failed request, so a later call
+            // with the same query asks again.
+            if (Cache != null && sr != null)
             {
                 Cache.Add(CacheType_ImageQuery, s, Serialization.ToJson(result));
                 Logging.Log<WrkiTunesSearchImage>.LogInfo("{0} added to cacche.", s);
