@@ -32,7 +32,7 @@ namespace ALDATO.EcoSystem
         Bitmap retBitmap;
         try
         {
-          Icon icon = Icon.ExtractAssociatedIcon(FilePath);
+          using Icon icon = Icon.ExtractAssociatedIcon(FilePath);
           retBitmap = new Bitmap(icon.Width, icon.Height);
           using (Graphics graphics = Graphics.FromImage(retBitmap))
           {
