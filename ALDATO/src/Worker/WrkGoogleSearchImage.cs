@@ -28,7 +28,7 @@ namespace ALDATO.Worker
 
         public static Guid ID
         {
-            get { return new Guid("{F8581921-FA30-4DF8-910D-AA581FDAD6CC}"); }
+            get { return new Guid(sGuid); }
         }
 
         protected override void Init()
@@ -60,24 +60,23 @@ namespace ALDATO.Worker
             /// Static, so one throttle is shared by every instance and thread: at most 1.5 search
             /// requests per second across the process.
             /// </summary>
-            private static Throttle qo = new Throttle(maxCountPerSecond: 1.5, logContext: nameof(WrkGoogleSearchImage));
+            private static Throttle throttle = new Throttle(maxCountPerSecond: 1.5, logContext: nameof(WrkGoogleSearchImage));
 
-        public static IEnumerable<WebImageInfo> GetGoogleCoverImageLinks(string query, IBinaryCache Cache, IJob job)
+        public static IEnumerable<WebImageInfo> GetGoogleCoverImageLinks(string query, IBinaryCache cache, IJob job)
         {
-            string s = query;
             byte[] buffer;
             // A cache hit returns before the throttle, so cached queries never wait. The key is
             // the raw query text.
-            if (Cache != null && Cache.Get(CacheType_ImageQuery, s, out buffer))
+            if (cache != null && cache.Get(CacheType_ImageQuery, query, out buffer))
             {
-                Logging.Log<WrkGoogleSearchImage>.LogInfo("{0} found in cacche.", s);
+                Logging.Log<WrkGoogleSearchImage>.LogInfo("{0} found in cacche.", query);
                 return Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
             }
 
             // The slot is released in the finally block, so a failed or cancelled request does not
             // keep later queries waiting.
-            qo.WaitOne();
-            string x;
+            throttle.WaitOne();
+            string html;
             try
             {
                 using (var restClient = new RestClient(new Uri("https://www.google.com/search"), "Google.com"))
@@ -87,48 +86,48 @@ namespace ALDATO.Worker
                     // tbm=isch asks for image results rather than web results.
                     restClient.Parameters.Add("tbm", "isch");
 
-                    x = restClient.SendReceiveResponseString(out var _, job.CancellationToken);
+                    html = restClient.SendReceiveResponseString(out var _, job.CancellationToken);
                 }
             }
             finally
             {
-                qo.Release();
+                throttle.Release();
             }
 
 
-            var hap = new HtmlDocument();
-            var r = new List<WebImageInfo>();
-            hap.LoadHtml(x);
+            var document = new HtmlDocument();
+            var result = new List<WebImageInfo>();
+            document.LoadHtml(html);
 
-            var images = hap.DocumentNode.SelectNodes("//div[@class='content-padder']");
+            var images = document.DocumentNode.SelectNodes("//div[@class='content-padder']");
 
             images?.ForEach((p, i) =>
             {
 
                 var url = p.SelectSingleNode(".//td/img")?.Attributes["src"].Value;
-                var res = p.SelectSingleNode(".//div[@class='rg_ilmn']")?.InnerText;
-                if (url != null && res != null)
+                var label = p.SelectSingleNode(".//div[@class='rg_ilmn']")?.InnerText;
+                if (url != null && label != null)
                 {
                     // A label without '-' is skipped. Width is the text before '×' in the first
                     // segment. Height is the first word after '×' in the same segment. A
                     // non-numeric value makes int.Parse throw and ends the lookup.
-                    var resS = res.Split('-');
-                    if (resS.Length > 1)
+                    var segments = label.Split('-');
+                    if (segments.Length > 1)
                     {
-                        var width = resS[0].Split('×')[0].Trim();
-                        var height = resS[0].Split('×')[1].Trim().Split(' ')[0];
-                        r.Add(new WebImageInfo(url, int.Parse(width), int.Parse(height)));
+                        var width = segments[0].Split('×')[0].Trim();
+                        var height = segments[0].Split('×')[1].Trim().Split(' ')[0];
+                        result.Add(new WebImageInfo(url, int.Parse(width), int.Parse(height)));
                     }
                 }
             });
             // An empty list is cached as well, so a query with no hits is answered from the cache
             // next time.
-            if (Cache != null)
+            if (cache != null)
             {
-                Cache.Add(CacheType_ImageQuery, s, Serialization.ToJson(r));
-                Logging.Log<WrkGoogleSearchImage>.LogInfo("{0} added to cacche.", s);
+                cache.Add(CacheType_ImageQuery, query, Serialization.ToJson(result));
+                Logging.Log<WrkGoogleSearchImage>.LogInfo("{0} added to cacche.", query);
             }
-            return r;
+            return result;
         }
         #endregion ImageQuery
     }

@@ -29,7 +29,7 @@ namespace ALDATO.Worker
 
         public static Guid ID
         {
-            get { return new Guid("{4970E321-C10D-4697-9356-E78AD1447894}"); }
+            get { return new Guid(sGuid); }
         }
 
         protected override void Init()
@@ -53,28 +53,26 @@ namespace ALDATO.Worker
         /// Static and shared by all instances: at most 3 search requests per second across the
         /// process.
         /// </summary>
-        private static Throttle qs = new Throttle(maxCountPerSecond: 3, logContext: nameof(WrkiTunesSearchImage));
+        private static Throttle throttle = new Throttle(maxCountPerSecond: 3, logContext: nameof(WrkiTunesSearchImage));
 
-        public static IEnumerable<WebImageInfo> GetCoverImageLinks(string query, IBinaryCache Cache, IJob job)
+        public static IEnumerable<WebImageInfo> GetCoverImageLinks(string query, IBinaryCache cache, IJob job)
         {
-            string s = query;
-
             byte[] buffer;
             // A cache hit skips both the throttle and the request. The key is the raw query text.
-            if (Cache != null && Cache.Get(CacheType_ImageQuery, s, out buffer))
+            if (cache != null && cache.Get(CacheType_ImageQuery, query, out buffer))
             {
-                Logging.Log<WrkiTunesSearchImage>.LogInfo("{0} found in cacche.", s);
+                Logging.Log<WrkiTunesSearchImage>.LogInfo("{0} found in cacche.", query);
                 return Serialization.FromJson<IEnumerable<WebImageInfo>>(buffer);
             }
 
-            // Any failure of the request is logged here and leaves sr null. The method then
-            // returns an empty list instead of throwing.
-            SearchResponse sr = null;
+            // Any failure of the request is logged here and leaves searchResponse null. The method
+            // then returns an empty list instead of throwing.
+            SearchResponse searchResponse = null;
             try
             {
-                var r = GetSearchResult(query, job);
-                Logging.Log<WrkiTunesSearchImage>.DataVerbose("Content: {data}", r.Content);
-                sr = r.Data;
+                var response = GetSearchResult(query, job);
+                Logging.Log<WrkiTunesSearchImage>.DataVerbose("Content: {data}", response.Content);
+                searchResponse = response.Data;
             }
             catch (Exception ex)
             {
@@ -87,7 +85,7 @@ namespace ALDATO.Worker
                 // Only the first two albums are used. Each adds three entries in the order 100,
                 // 60, 600. The sizes come from the field names, not from the images. Two albums
                 // give six entries.
-                sr?.Results?.Take(2).ForEach((e, i) =>
+                searchResponse?.Results?.Take(2).ForEach((e, i) =>
                 {
                     result.Add(new WebImageInfo(e.ArtworkUrl100, 100, 100));
                     result.Add(new WebImageInfo(e.ArtworkUrl60, 60, 60));
@@ -98,10 +96,10 @@ namespace ALDATO.Worker
 
             // The list is cached even when empty, but not after a failed request, so a later call
             // with the same query asks again.
-            if (Cache != null && sr != null)
+            if (cache != null && searchResponse != null)
             {
-                Cache.Add(CacheType_ImageQuery, s, Serialization.ToJson(result));
-                Logging.Log<WrkiTunesSearchImage>.LogInfo("{0} added to cacche.", s);
+                cache.Add(CacheType_ImageQuery, query, Serialization.ToJson(result));
+                Logging.Log<WrkiTunesSearchImage>.LogInfo("{0} added to cacche.", query);
             }
             return result;
         }
@@ -126,7 +124,7 @@ namespace ALDATO.Worker
         {
             // Released in the finally block so an exception or cancellation cannot hold the
             // throttle slot.
-            qs.WaitOne();
+            throttle.WaitOne();
             try
             {
                 using (var restClient = new RestClient(new Uri("http://itunes.apple.com/search"), "Google.com"))
@@ -140,16 +138,14 @@ namespace ALDATO.Worker
                     restClient.Parameters.Add("media" , "music");
                     restClient.Parameters.Add("entity" , "album");
                     restClient.Parameters.Add("term" , query);
-                    var res = restClient.Execute<SearchResponse>(job.CancellationToken);
-
-                    return res;
+                    return restClient.Execute<SearchResponse>(job.CancellationToken);
                 }
 
 
             }
             finally
             {
-                qs.Release();
+                throttle.Release();
             }
         }
 
