@@ -105,25 +105,25 @@ namespace ALDATO.EcoSystem
       if (originalTag != null)
       { // no use in reading image if no tag was read
         TagLib.IPicture picture = getPrimarySourcePicture(tag);
-        PictureProposal PictCurr = (PictureProposal)_PictureOriginal;
-        if (PictCurr == null)
+        PictureProposal originalPicture = (PictureProposal)_PictureOriginal;
+        if (originalPicture == null)
         {
-          PictCurr = new PictureWriteable() { Source = InfoSource.FromSource };
-          _PictureOriginal = PictCurr;
-          PictCurr.AddDataIntf(originalTag);
-          PictCurr.AddDataIntf(new WebLink(InfoSource.FromSource, FilePath, true, true));
-          AddDataIntf(PictCurr);
+          originalPicture = new PictureWriteable() { Source = InfoSource.FromSource };
+          _PictureOriginal = originalPicture;
+          originalPicture.AddDataIntf(originalTag);
+          originalPicture.AddDataIntf(new WebLink(InfoSource.FromSource, FilePath, true, true));
+          AddDataIntf(originalPicture);
         }
 
         if (picture != null)
         {
           // Picture data is resized to JobOptions.C_MaxPictureSize before it is stored.
-          setCurrentPictures(picture, PictCurr, JobOptions.C_MaxPictureSize);
+          setCurrentPictures(picture, originalPicture, JobOptions.C_MaxPictureSize);
         }
         else
         {
           // A file without pictures clears any picture data kept from an earlier read.
-          PictCurr.PictureData = null;
+          originalPicture.PictureData = null;
         }
       }
 
@@ -152,9 +152,9 @@ namespace ALDATO.EcoSystem
       currentTag.Comments = tag != null ? tag.Comment : null;
       currentTag.Genre = tag != null ? tag.FirstGenre : null;
       currentTag.Title = tag != null ? tag.Title : null;
-      currentTag.TrackCount = (uint)(tag != null ? tag.TrackCount : 0);
-      currentTag.TrackNum = (uint)(tag != null ? tag.Track : 0);
-      currentTag.Year = (uint)(tag != null ? tag.Year : 0);
+      currentTag.TrackCount = tag != null ? tag.TrackCount : 0;
+      currentTag.TrackNum = tag != null ? tag.Track : 0;
+      currentTag.Year = tag != null ? tag.Year : 0;
       currentTag.Source = InfoSource.FromSource;
     }
 
@@ -252,37 +252,37 @@ namespace ALDATO.EcoSystem
           // keeps its value, so a proposal can never clear a field.
           if (_TagCurrent != null)
           {
-            if (_TagCurrent.Title != null && ((ITagProposal)_TagCurrent).UseTitle)
+            if (_TagCurrent.Title != null && _TagCurrent.UseTitle)
             {
               currentTag.Title = _TagCurrent.Title;
             }
-            if (_TagCurrent.Artist != null && ((ITagProposal)_TagCurrent).UseArtist)
+            if (_TagCurrent.Artist != null && _TagCurrent.UseArtist)
             {
               // This replaces all performers with the single artist. Genres below are replaced the
               // same way.
               currentTag.Performers = new string[] { _TagCurrent.Artist };
             }
-            if (_TagCurrent.Album != null && ((ITagProposal)_TagCurrent).UseAlbum)
+            if (_TagCurrent.Album != null && _TagCurrent.UseAlbum)
             {
               currentTag.Album = _TagCurrent.Album;
             }
-            if (_TagCurrent.Year.HasValue && ((ITagProposal)_TagCurrent).UseYear)
+            if (_TagCurrent.Year.HasValue && _TagCurrent.UseYear)
             {
               currentTag.Year = _TagCurrent.Year.Value;
             }
-            if (_TagCurrent.TrackNum.HasValue && ((ITagProposal)_TagCurrent).UseTrackNum)
+            if (_TagCurrent.TrackNum.HasValue && _TagCurrent.UseTrackNum)
             {
               currentTag.Track = _TagCurrent.TrackNum.Value;
             }
-            if (_TagCurrent.TrackCount.HasValue && ((ITagProposal)_TagCurrent).UseTrackCount)
+            if (_TagCurrent.TrackCount.HasValue && _TagCurrent.UseTrackCount)
             {
               currentTag.TrackCount = _TagCurrent.TrackCount.Value;
             }
-            if (_TagCurrent.Genre != null && ((ITagProposal)_TagCurrent).UseGenre)
+            if (_TagCurrent.Genre != null && _TagCurrent.UseGenre)
             {
               currentTag.Genres = new string[] { _TagCurrent.Genre };
             }
-            if (_TagCurrent.Comments != null && ((ITagProposal)_TagCurrent).UseComments)
+            if (_TagCurrent.Comments != null && _TagCurrent.UseComments)
             {
               currentTag.Comment = _TagCurrent.Comments;
             }
@@ -290,7 +290,7 @@ namespace ALDATO.EcoSystem
           }
           // All existing pictures are replaced by one front cover. The MIME type is always set to
           // image/jpeg.
-          if (pictureCurrent != null && pictureCurrent.PictureData != null && ((IPictureProposal)pictureCurrent).UsePicture)
+          if (pictureCurrent != null && pictureCurrent.PictureData != null && pictureCurrent.UsePicture)
           {
             TagLib.IPicture[] nPics = new TagLib.IPicture[1];
             ByteVector bv = new ByteVector(pictureCurrent.PictureData, pictureCurrent.PictureData.Length);
