@@ -16,12 +16,12 @@ namespace Logging
         /// them. HandleTraceData in derived listeners switches on them to choose a special payload
         /// shape.
         /// </summary>
-        public const int idDataLogWithAnnotation = unchecked((int)-2147483647);
-        public const int idDataWatch = unchecked((int)-2147483646);
-        public const int idStackTrace = unchecked((int)-2147483645);
-        public const int idSystemInfo = unchecked((int)-2147483644);
-        public const int idLogSeparator = unchecked((int)-2147483643);
-        public const int idClearLog = unchecked((int)-2147483642);
+        public const int idDataLogWithAnnotation = -2147483647;
+        public const int idDataWatch = -2147483646;
+        public const int idStackTrace = -2147483645;
+        public const int idSystemInfo = -2147483644;
+        public const int idLogSeparator = -2147483643;
+        public const int idClearLog = -2147483642;
         static string _appName = null;
 
         #region Properties

@@ -423,10 +423,9 @@ namespace Logging
             else
             {
                 s = Convert.ToString(data, CultureInfo.InvariantCulture);
-                var s1 = data.GetType().ToString();
                 // Convert.ToString returns the type name for objects that do not override
                 // ToString. The type-name prefix is added only when a real value was produced.
-                if (s1 != s)
+                if (data.GetType().ToString() != s)
                     s = data.GetType().Name + @": " + s;
 
                 if (data.GetType().IsPrimitive)
@@ -563,9 +562,8 @@ namespace Logging
                     // follows the switch.
                     return;
                 default:
-                    // Ordinary events use the older log packet id, cast through ushort into the
-                    // packet type enum.
-                    WritePackage((SiPacketType)(ushort)SiLogEntryPacketType.Logv1, WriteLogEntry(eventCache, source, LogEntryTypeFromTraceEventType(eventType), id, SiViewerId.TitleViewer, null, formatOrMessage, args));
+                    // Ordinary events use the older log packet id, cast into the packet type enum.
+                    WritePackage((SiPacketType)SiLogEntryPacketType.Logv1, WriteLogEntry(eventCache, source, LogEntryTypeFromTraceEventType(eventType), id, SiViewerId.TitleViewer, null, formatOrMessage, args));
                     break;
             }
 
@@ -651,7 +649,7 @@ namespace Logging
                 // Timestamps are stored as OLE Automation dates in local time.
                 bw.Write(eventCache == null ? DateTime.Now.ToOADate() : eventCache.DateTime.ToLocalTime().ToOADate());
                 /* hardcoded color (0xff000000 for opaque) */
-                bw.Write((UInt32)0xff000005);
+                bw.Write(0xff000005);
                 bw.Write(appname);
                 bw.Write(sourcecat);
                 bw.Write(title);
@@ -692,10 +690,10 @@ namespace Logging
         {
             // Only the first listener of this type in Trace.Listeners is used. With none
             // registered, an empty list is returned.
-            var l = Trace.Listeners.Cast<object>().OfType<TraceListenerSIFile>().FirstOrDefault();
-            if (l != null)
+            var listener = Trace.Listeners.OfType<TraceListenerSIFile>().FirstOrDefault();
+            if (listener != null)
             {
-                return l.GetLogFiles();
+                return listener.GetLogFiles();
             }
             return new string[] { };
         }
